@@ -793,6 +793,7 @@ namespace Lorrevex
              msg+9  ---> Original CheckSum
             */
             int _Tried = 5;
+            BlockSize = (uint)blockSize;
             byte[] MSG = new byte[MinBlockSize + 24];
             byte[] B2 = new byte[MinBlockSize];
             MSG[0] = 0;

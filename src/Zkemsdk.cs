@@ -7,7 +7,7 @@ using System.Text;
 using System.IO;
 namespace Lorrevex
 {
-    class Zkemsdk
+    public class Zkemsdk
     {
         private Commpro commpro = new Commpro();
         private int m_BASE64 = 1;
@@ -1187,7 +1187,8 @@ namespace Lorrevex
                     m_SupportWorkCode = getIntOption("WorkCode", 0);
                     GetFirmwareVersion(1, ref version);
                     WaitTimeFor1KData = 10000;
-
+                    if (OnConnected != null)
+                        OnConnected(this);
                     return true;
                 }
                 catch (Exception ex)
@@ -1212,7 +1213,8 @@ namespace Lorrevex
             commpro.SendCmd(ref id, null, 0, 0, 1000);
             commpro.Close();
             Connected = false;
-
+            if (OnDisConnected != null)
+                OnDisConnected(this);
             return true;
         }
 
@@ -1431,14 +1433,11 @@ namespace Lorrevex
             if (user == null) return 0;
 
             Array.Copy(user.Name, Name, 8);
-            if (Privillege != 0)
-            {
-                if (user.Privillege >> 1 == 7) Privillege = 3;
-                if (user.Privillege >> 1 == 5) Privillege = 4;
-                if (user.Privillege >> 1 == 3) Privillege = 2;
-                if (user.Privillege >> 1 == 1) Privillege = 1;
-                if (user.Privillege >> 1 == 0) Privillege = 0;
-            }
+            if (user.Privillege >> 1 == 7) Privillege = 3;
+            if (user.Privillege >> 1 == 5) Privillege = 4;
+            if (user.Privillege >> 1 == 3) Privillege = 2;
+            if (user.Privillege >> 1 == 1) Privillege = 1;
+            if (user.Privillege >> 1 == 0) Privillege = 0;
 
             Valid = (user.Privillege & PRI_VALIDBIT) != 0 ? 0 : 1;
 
@@ -1692,12 +1691,11 @@ namespace Lorrevex
             }
             else if (dwBackupNumber == 10)
             {
-                if (dwPassWord >= 0)
-                    Password = BitConverter.GetBytes(dwPassWord);
-                else
-                    Password[0] = 0;
                 if (m_PINWidth > 5) { PIN = dwEnrollNumber; dwEnrollNumber = 0; }
                 m_LastError = Z_QueryUserInfo(dwEnrollNumber, Name, ref Privillege, ref Valid, Password, CSN, ref PIN, ref Group, TZs);
+                Array.Clear(Password, 0, Password.Length);
+                if (dwPassWord >= 0)
+                    Array.Copy(BitConverter.GetBytes(dwPassWord), Password, sizeof(int));
                 if (Z_ERROR_OK == m_LastError || m_LastError == Z_ERROR_NO_DATA)
                 {
                     Z_SetUserInfo(dwEnrollNumber, Name, dwMachinePrivilege, Valid, Password, CSN, PIN, Group, TZs);
@@ -2118,6 +2116,7 @@ namespace Lorrevex
             }
             else if (dwBackupNumber == 11)
             {
+                bool Deleted = false;
                 for (dwBackupNumber = 0; dwBackupNumber < 10; dwBackupNumber++)
                 {
                     Z_DelUserTmp(dwEnrollNumber, dwBackupNumber);
@@ -2125,12 +2124,13 @@ namespace Lorrevex
                     {
                         break;
                     }
-                    if (m_LastError == Z_ERROR_OK) m_NeedRefresh = true;
+                    if (m_LastError == Z_ERROR_OK) m_NeedRefresh = Deleted = true;
                 }
+                if (Deleted && m_LastError == Z_ERROR_NO_DATA) m_LastError = Z_ERROR_OK;
             }
             else if (dwBackupNumber == 10)
             {
-                int PIN = 0;
+                int PIN = dwEnrollNumber;
                 int Privillege = 0;
                 int Valid = 0;
                 int PIN2 = 0;
@@ -2139,10 +2139,13 @@ namespace Lorrevex
                 byte[] Password = new byte[10];
                 byte[] Card = new byte[10];
                 byte[] Name = new byte[10];
-                if (Z_GetUserInfo(ref PIN, Name, ref Privillege, ref Valid, Password, Card, ref PIN2, ref Group, TZs))
+                if (m_PINWidth > 5) { PIN2 = dwEnrollNumber; PIN = 0; }
+                m_LastError = Z_QueryUserInfo(PIN, Name, ref Privillege, ref Valid, Password, Card, ref PIN2, ref Group, TZs);
+                if (m_LastError == Z_ERROR_OK)
                 {
                     if (Password[0] != 0)
                     {
+                        Array.Clear(Password, 0, Password.Length);
                         Z_SetUserInfo(PIN, Name, Privillege, Valid, Password, Card, PIN2, Group, TZs);
                         if (m_LastError == Z_ERROR_OK)
                         {
@@ -2153,13 +2156,13 @@ namespace Lorrevex
                             Found = false;
                             for (i = 0; i < 10; i++)
                             {
-                                if (Z_GetUserTmp(dwBackupNumber, i, DataBuffer, ref DataSize))
+                                if (Z_GetUserTmp(dwEnrollNumber, i, DataBuffer, ref DataSize))
                                 {
                                     Found = true;
                                     break;
                                 }
                             }
-                            if (!Found) Z_DelUser(dwBackupNumber);
+                            if (!Found) Z_DelUser(dwEnrollNumber);
                         }
                     }
                     else
@@ -2294,8 +2297,8 @@ namespace Lorrevex
             {
                 char[] cp = new Char[2048];
 
-                EncodeStr(cp, DataBuffer, tmpsize);
-                dwEnrollData = new string(cp);
+                tmpsize = EncodeStr(cp, DataBuffer, tmpsize);
+                dwEnrollData = new string(cp, 0, tmpsize);
                 return true;
             }
 
@@ -2458,7 +2461,7 @@ namespace Lorrevex
                     {
                         m_LastError = Z_ERROR_IO;
                     }
-                    sValue = Encoding.Default.GetString(reply, OptionStrs[InfoItem - 2].Length + 1, 4);
+                    sValue = Encoding.Default.GetString(reply, OptionStrs[InfoItem - 2].Length + 1, 32);
 
                     if (sValue.Length > 0 && sValue[0] != '\0')
                     {
@@ -2944,17 +2947,16 @@ namespace Lorrevex
             }
             else
                 PIN = dwEnrollNumber;
-            if (bFlag) Privillege = 1;
-            else Privillege = 0;
+            int Enable = bFlag ? 1 : 0;
 
-            Z_QueryUserInfo(PIN, Name, ref PIN2, ref Privillege, Password, CSN, ref Valid, ref Group, TZs);
+            m_LastError = Z_QueryUserInfo(PIN, Name, ref PIN2, ref Privillege, Password, CSN, ref Valid, ref Group, TZs);
             if (m_LastError == Z_ERROR_OK)
             {
-                if (((Privillege ^ Privillege) & PRI_VALIDBIT) != 0)
+                if (((Privillege ^ Enable) & PRI_VALIDBIT) != 0)
                 {
                     if (Password[0] == (byte)'-')
                         Array.Clear(Password, 0, Password.Length);
-                    Z_SetUserInfo(PIN, Name, PIN2, Privillege, Password, CSN, Valid, Group, TZs);
+                    Z_SetUserInfo(PIN, Name, PIN2, Enable, Password, CSN, Valid, Group, TZs);
                 }
                 else
                 {
@@ -3022,7 +3024,7 @@ namespace Lorrevex
                 return false;
             }
 
-            Array.Copy(cmd, 0, sn, 0, cmd.Length);
+            Array.Copy(cmd, szSn.Length + 1, sn, 0, cmd.Length - szSn.Length - 1);
             m_LastError = Z_ERROR_OK;
             return true;
         }
@@ -3065,9 +3067,9 @@ namespace Lorrevex
             {
                 Disconnect();
                 Connected = false;
-                return false;
+                return true;
             }
-            return true;
+            return false;
         }
 
         uint GetUS()
@@ -3220,7 +3222,7 @@ namespace Lorrevex
             if (m_LastError == Z_ERROR_OK)
             {
                 byte[] buf = new byte[100];
-                Array.Copy(value, 0, buf, 0, value.Length);
+                Array.Copy(value, szMAC.Length + 1, buf, 0, value.Length - szMAC.Length - 1);
                 sMAC = Encoding.Default.GetString(buf);
                 return true;
             }
@@ -3857,6 +3859,7 @@ namespace Lorrevex
             if (!Connected)
             {
                 m_LastError = Z_ERROR_NOT_INIT;
+                return false;
             }
             sz = Grps.Length;
             commpro.SendCmd(ref id, Grps, sz, sz, WaitTimeForACommand);
