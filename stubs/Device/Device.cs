@@ -279,7 +279,7 @@ namespace Lorrevex.Stubs
                 case 1503:
                     ushort what = BitConverter.ToUInt16(d, 1);
                     readSet = what == 9 && d[3] == 5 ? DataSet(users.Values.SelectMany(u => u))
-                        : what == 13 ? DataSet(records.SelectMany(AttRecord(records)))
+                        : what == 13 ? DataSet(records.SelectMany(AttRecord()))
                         : what == 34 ? DataSet(opRecords.SelectMany(r => r)) : null;
                     if (readSet == null) reply = Refused;
                     else if (readSet.Length <= PartSize) { reply = 1501; o = readSet; readSet = null; }
@@ -327,7 +327,7 @@ namespace Lorrevex.Stubs
         }
 
         // a long record, or a short one within 1023 seconds of the last long record; TExtendAttLog's layout under ~ExtendFmt=1
-        Func<Record, IEnumerable<byte>> AttRecord(List<Record> all)
+        Func<Record, IEnumerable<byte>> AttRecord()
         {
             bool extended = options["~ExtendFmt"] == "1";
             uint lastLong = 0;
