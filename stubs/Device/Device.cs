@@ -54,7 +54,7 @@ namespace Lorrevex.Stubs
             options["DeviceID"] = "1";
             options["WorkCode"] = "0";
             options["IPAddress"] = IPAddress.Loopback.ToString();
-            options["MAC"] = "00:17:61:0a:2b:3c";
+            options["MAC"] = "02:00:4c:52:58:01";
             options["~SerialNumber"] = "LRX2026120001";
             new Thread(Serve) { IsBackground = true }.Start();
         }

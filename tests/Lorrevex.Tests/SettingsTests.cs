@@ -15,7 +15,7 @@ namespace Lorrevex.Tests
             Assert.True(Sdk.GetSerialNumber(1, ref serial));
             Assert.Equal("LRX2026120001", Text(serial));
             Assert.True(Sdk.GetDeviceMAC(1, ref mac));
-            Assert.Equal("00:17:61:0a:2b:3c", Text(mac));
+            Assert.Equal("02:00:4c:52:58:01", Text(mac));
 
             Assert.True(Sdk.SetDeviceIP(1, "127.0.0.9"));
             Assert.True(Sdk.GetIPAddress(1, ref ip));
@@ -62,8 +62,8 @@ namespace Lorrevex.Tests
             Assert.True(Sdk.SetSysOption(1, "Volume", "67"));
             Assert.True(Sdk.GetSysOption(1, "Volume", ref value));
             Assert.Equal("67", Text(value));
-            Assert.True(Sdk.SetSysOption(1, "~ZKFPVersion", "10"));
-            Assert.True(Sdk.Z_GetSysOption(System.Text.Encoding.Default.GetBytes("~ZKFPVersion"), ref value));
+            Assert.True(Sdk.SetSysOption(1, "~RingTone", "10"));
+            Assert.True(Sdk.Z_GetSysOption(System.Text.Encoding.Default.GetBytes("~RingTone"), ref value));
             Assert.Equal("10", Text(value));
 
             Assert.False(Sdk.SetSysOption(1, "Volume", ""));
