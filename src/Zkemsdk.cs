@@ -2025,6 +2025,7 @@ namespace Lorrevex
                 m_LastError = Z_ERROR_IO;
                 return false;
             }
+            DropUserBuffer();
             m_LastError = Z_ERROR_OK;
             return true;
         }
@@ -2098,6 +2099,7 @@ namespace Lorrevex
             commpro.SendCmd(ref id, DataBuffer, Marshal.SizeOf(user), Marshal.SizeOf(user), WaitTimeForACommand + 2000);
             if (id == 2000)
             {
+                DropUserBuffer();
                 m_LastError = Z_ERROR_OK;
                 return true;
             }
@@ -2174,6 +2176,7 @@ namespace Lorrevex
             else if (dwBackupNumber >= 0 && dwBackupNumber < 10)
             {
                 Z_DelUserTmp(dwEnrollNumber, dwBackupNumber);
+                int Result = m_LastError;
                 if (m_LastError == Z_ERROR_OK || m_LastError == Z_ERROR_NO_DATA)
                 {
                     int i;
@@ -2207,6 +2210,7 @@ namespace Lorrevex
                             if (Password[0] == 0) Z_DelUser(PIN);
                         }
                     }
+                    m_LastError = Result;
                 }
             }
             else
@@ -2350,6 +2354,14 @@ namespace Lorrevex
         public bool DelUserTmp(int dwMachineNumber, int dwEnrollNumber, int dwFingerIndex)
         {
             return Z_DelUserTmp(dwEnrollNumber, dwFingerIndex);
+        }
+
+        // the users changed on the terminal: the next lookup reads them again
+        private void DropUserBuffer()
+        {
+            UserBuffer = null;
+            UserBufferLen = 0;
+            UserSize = 0;
         }
 
         public bool Z_ClearAdministrators()
@@ -3726,6 +3738,7 @@ namespace Lorrevex
                 m_LastError = Z_ERROR_IO;
                 return false;
             }
+            DropUserBuffer();
             m_LastError = Z_ERROR_OK;
             return true;
         }
@@ -3818,18 +3831,19 @@ namespace Lorrevex
             if (Count <= 0)
                 return 0;
             if (INTs[0] != 0)
-                System.Array.Copy(BitConverter.GetBytes((Int32)(INTs[0] + 48)), tmpbuf, sizeof(int));
-            itmp = INTs[0].ToString();
+                itmp = INTs[0].ToString();
+            Encoding.Default.GetBytes(itmp, 0, itmp.Length, tmpbuf, 0);
             int k = 0;
             for (i = 1; i < Count; i++)
             {
                 k += itmp.Length;
                 tmpbuf[k] = (byte)':';
                 tmpbuf[++k] = 0;
+                itmp = "";
                 if (INTs[i] != 0)
                 {
                     itmp = INTs[i].ToString();
-                    System.Array.Copy(BitConverter.GetBytes((Int32)(INTs[i] + 48)), 0, tmpbuf, k, sizeof(int));
+                    Encoding.Default.GetBytes(itmp, 0, itmp.Length, tmpbuf, k);
                 }
             }
             System.Array.Copy(tmpbuf, buf, tmpbuf.Length);

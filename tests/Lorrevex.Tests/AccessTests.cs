@@ -30,13 +30,18 @@ namespace Lorrevex.Tests
             Assert.True(Sdk.SetUserTZStr(1, 1, "1:2:3"));
             Assert.True(Sdk.GetUserTZStr(1, 1, ref back));
             Assert.Equal("1:2:3", Text(back));
+            Assert.True(Sdk.SetUserTZStr(1, 1, "12"));
+            Assert.True(Sdk.GetUserTZStr(1, 1, ref back));
+            Assert.Equal("12::", Text(back));
         }
 
         [Fact]
         public void UserGroupComesBackAsSet()
         {
             int group = 0;
+            Assert.True(HasUser(1));
             Assert.True(Sdk.SetUserGroup(1, 1, 3));
+            Assert.True(Sdk.EnableUser(1, 1, 1, 0, false));
             Assert.True(Sdk.GetUserGroup(1, 1, ref group));
             Assert.Equal(3, group);
             Assert.False(Sdk.GetUserGroup(1, 99, ref group));

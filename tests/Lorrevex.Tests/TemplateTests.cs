@@ -73,12 +73,10 @@ namespace Lorrevex.Tests
             Sdk.SetUserInfo(1, 8, "Finn", "9", 0, true);
 
             Assert.True(Sdk.SetEnrollData(1, 8, 1, 10, 0, null, 4321, 0));
-            Sdk.ReadAllUserID(1);
             Assert.True(Sdk.GetEnrollData(1, 8, 1, 10, ref privilege, data, ref password, ref size));
             Assert.Equal(4321, password);
 
             Assert.True(Sdk.SetEnrollData(1, 12, 1, 10, 0, null, 555, 0));
-            Sdk.ReadAllUserID(1);
             Assert.True(Sdk.GetEnrollData(1, 12, 1, 10, ref privilege, data, ref password, ref size));
             Assert.Equal(555, password);
         }
@@ -91,13 +89,11 @@ namespace Lorrevex.Tests
             for (int finger = 0; finger < 3; finger++)
                 Sdk.SetUserTmp(1, 8, finger, Template, Template.Length);
             Sdk.SetEnrollData(1, 8, 1, 10, 0, null, 4321, 0);
-            Sdk.ReadAllUserID(1);
 
             Assert.True(Sdk.DeleteEnrollData(1, 8, 1, 1));
             Assert.False(Has(1));
             Assert.True(Has(0));
             Assert.True(Sdk.DeleteEnrollData(1, 8, 1, 10));
-            Sdk.ReadAllUserID(1);
             Assert.True(Sdk.GetEnrollData(1, 8, 1, 10, ref privilege, data, ref password, ref size));
             Assert.Equal(-1, password);
             Assert.True(Sdk.DeleteEnrollData(1, 8, 1, 11));
@@ -107,18 +103,24 @@ namespace Lorrevex.Tests
         [Fact]
         public void RemovingTheLastFingerOrPasswordRemovesTheUser()
         {
-            string name = "", password = "";
-            int privilege = 0;
-            bool enabled = false;
             Sdk.SetUserTmp(1, 8, 4, Template, Template.Length);
             Sdk.SetEnrollData(1, 9, 1, 10, 0, null, 1234, 0);
-            Sdk.ReadAllUserID(1);
 
             Assert.True(Sdk.DeleteEnrollData(1, 8, 1, 4));
             Assert.True(Sdk.DeleteEnrollData(1, 9, 1, 10));
-            Sdk.ReadAllUserID(1);
-            Assert.False(Sdk.GetUserInfo(1, 8, ref name, ref password, ref privilege, ref enabled));
-            Assert.False(Sdk.GetUserInfo(1, 9, ref name, ref password, ref privilege, ref enabled));
+            Assert.False(HasUser(8) || HasUser(9));
+        }
+
+        [Fact]
+        public void RemovingTheLastFingerKeepsAUserWithAPassword()
+        {
+            Sdk.SetUserInfo(1, 8, "Finn", "55", 0, true);
+            Sdk.SetUserTmp(1, 8, 2, Template, Template.Length);
+            Assert.True(HasUser(8));
+
+            Assert.True(Sdk.DeleteEnrollData(1, 8, 1, 2));
+            Assert.False(Has(2));
+            Assert.True(HasUser(8));
         }
     }
 }

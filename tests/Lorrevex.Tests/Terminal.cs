@@ -41,6 +41,14 @@ namespace Lorrevex.Tests
             return error;
         }
 
+        protected bool HasUser(int number)
+        {
+            string name = "", password = "";
+            int privilege = 0;
+            bool enabled = false;
+            return Sdk.GetUserInfo(1, number, ref name, ref password, ref privilege, ref enabled);
+        }
+
         protected static string Text(string s)
         {
             return s.TrimEnd('\0');

@@ -41,11 +41,10 @@ namespace Lorrevex.Tests
             int privilege = 0;
             bool enabled = false;
             Sdk.SetUserInfo(1, 3, "Admin", "4711", 3, true);
-            Sdk.SetUserInfo(1, 4, "Clerk", "", 1, true);
-            Sdk.ReadAllUserID(1);
 
             Assert.True(Sdk.GetUserInfo(1, 3, ref name, ref password, ref privilege, ref enabled));
             Assert.Equal(new object[] { "Admin", "4711", 3, true }, new object[] { Text(name), Text(password), privilege, enabled });
+            Sdk.SetUserInfo(1, 4, "Clerk", "", 1, true);
             Assert.True(Sdk.GetUserInfo(1, 4, ref name, ref password, ref privilege, ref enabled));
             Assert.Equal(1, privilege);
             Assert.False(Sdk.GetUserInfo(1, 5, ref name, ref password, ref privilege, ref enabled));
@@ -58,16 +57,13 @@ namespace Lorrevex.Tests
             int privilege = 0;
             bool enabled = true;
             Sdk.SetUserInfo(1, 5, "Eve", "", 0, true);
-            Sdk.ReadAllUserID(1);
 
             Assert.True(Sdk.EnableUser(1, 5, 1, 0, false));
-            Sdk.ReadAllUserID(1);
             Assert.True(Sdk.GetUserInfo(1, 5, ref name, ref password, ref privilege, ref enabled));
             Assert.False(enabled);
             Assert.Equal("Eve", Text(name));
 
             Assert.True(Sdk.EnableUser(1, 5, 1, 0, true));
-            Sdk.ReadAllUserID(1);
             Sdk.GetUserInfo(1, 5, ref name, ref password, ref privilege, ref enabled);
             Assert.True(enabled);
             Assert.False(Sdk.EnableUser(1, 99, 1, 0, true));
@@ -79,10 +75,12 @@ namespace Lorrevex.Tests
             Sdk.SetUserInfo(1, 1, "A", "", 0, true);
             Sdk.SetUserInfo(1, 2, "B", "", 0, true);
             Sdk.SetUserInfo(1, 3, "C", "", 0, true);
+            Assert.Equal(new[] { 1, 2, 3 }, Walk());
 
             Assert.True(Sdk.Z_DelUser(1));
             Assert.True(Sdk.DeleteEnrollData(1, 3, 1, 12));
-            Assert.Equal(new[] { 2 }, Walk());
+            Assert.False(HasUser(1) || HasUser(3));
+            Assert.True(HasUser(2));
             Assert.False(Sdk.Z_DelUser(1));
             Assert.Equal(Zkemsdk.Z_ERROR_NO_DATA, LastError());
         }
@@ -96,6 +94,17 @@ namespace Lorrevex.Tests
 
             Assert.Equal(3, Sdk.QueryFreeUserID(1));
             Assert.Equal(10, Sdk.QueryFreeUserID(10));
+        }
+
+        [Fact]
+        public void WideUserNumbersEachGetTheirOwnUser()
+        {
+            Sdk.SetSysOption(1, "~PIN2Width", "9");
+            Reconnect();
+
+            Assert.True(Sdk.SetUserInfo(1, 123456, "Zed", "", 0, true));
+            Assert.True(Sdk.SetUserInfo(1, 654321, "Yul", "", 0, true));
+            Assert.Equal(new[] { 123456, 654321 }, Walk());
         }
 
         [Fact]
