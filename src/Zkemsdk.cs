@@ -2378,12 +2378,7 @@ namespace Lorrevex
                 m_LastError = Z_ERROR_IO;
                 return false;
             }
-            if (UserBuffer != null)
-            {
-                UserBuffer = null;
-                UserBufferLen = 0;
-                UserSize = 0;
-            }
+            DropUserBuffer();
             m_LastError = Z_ERROR_OK;
             return true;
         }
