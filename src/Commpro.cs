@@ -204,7 +204,7 @@ namespace Lorrevex
 
                 DateTime d = System.DateTime.Now;
                 now = d.Ticks;
-                wt = TimeOutMS * 1000;
+                wt = TimeOutMS * TimeSpan.TicksPerMillisecond;
                 dst = endPointDst;
                 DateTime d1;
                 do
@@ -251,7 +251,7 @@ namespace Lorrevex
 
                     if (Len > 0)
                     {
-                        cmdHeader = (TCmdHeader)RawDeserialize(Buffer, typeof(TCmdHeader));
+                        TCmdHeader cmdHeader = (TCmdHeader)RawDeserialize(Buffer, typeof(TCmdHeader));
                         int checksum = cmdHeader.CheckSum;
                         cmdHeader.CheckSum = 0;
 
@@ -582,6 +582,7 @@ namespace Lorrevex
             {
                 if ((BufLen - MinBlockSize) == ReplyLen)
                 {
+                    Array.Copy(SendBuf, 0, Buf, 0, ReplyLen);
                     BFlags[0] = 1;
                     S = ReplyLen;
                     Result = S;

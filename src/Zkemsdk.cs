@@ -185,6 +185,8 @@ namespace Lorrevex
         public const int AttLogSize2 = (sizeof(int) * 2);
 
         private const int OptionCount = 68;
+
+        private static readonly int[] StatusMap = new int[] { 12, 4, 6, 13, 10, 8, 14, 15, 16, 17, 18, 19, 0, 1, 2, 3, 5, 7, 9, 11 };
         #region Client
 
         private bool Connected;
@@ -785,7 +787,7 @@ namespace Lorrevex
             {
                 if (!Z_ReadUserInfo())
                 {
-                    return Z_ERROR_IO;
+                    return 0;
                 }
             }
             TUser user = SearchPIN2(UserBuffer, UserSize, PIN2);
@@ -1194,6 +1196,7 @@ namespace Lorrevex
                 catch (Exception ex)
                 {
                     commpro.Close();
+                    Connected = false;
                     Console.WriteLine("///////Exception:" + ex.ToString());
                     return false;
                 }
@@ -1316,7 +1319,6 @@ namespace Lorrevex
         {
             ushort id = 50;
             byte[] reply = new byte[200];
-            int[] MapStatus = new int[] { 12, 4, 6, 13, 10, 8, 14, 15, 16, 17, 18, 19, 0, 1, 2, 3, 5, 7, 9, 11 };
 
             if (StatusItem <= 0 || StatusItem > 20)
             {
@@ -1337,7 +1339,7 @@ namespace Lorrevex
 
                 return false;
             }
-            Value = BitConverter.ToInt32(reply, MapStatus[StatusItem - 1] * 4);
+            Value = BitConverter.ToInt32(reply, StatusMap[StatusItem - 1] * 4);
             m_LastError = Z_ERROR_OK;
             return true;
         }
@@ -1610,6 +1612,7 @@ namespace Lorrevex
             dcLog = MapStatus[8];
             dcTmp = MapStatus[6];
             dcUser = MapStatus[4];
+            Value = BitConverter.ToInt32(MapStatus, StatusMap[StatusItem - 1] * 4);
             m_LastError = Z_ERROR_OK;
             return m_LastError == Z_ERROR_OK;
         }
@@ -1684,8 +1687,10 @@ namespace Lorrevex
                     }
                     else
                     {
+                        int Result = m_LastError;
                         Z_GetDeviceStatus(3, ref newcount);
                         if (m_LastError == Z_ERROR_OK && newcount > oldcount) { m_LastError = Z_ERROR_OK; if (m_LastError == Z_ERROR_OK) m_NeedRefresh = true; }
+                        else m_LastError = Result;
                     }
                 }
             }
@@ -1708,7 +1713,7 @@ namespace Lorrevex
             {
                 m_LastError = Z_ERROR_PARAM;
             }
-            return true;
+            return m_LastError == Z_ERROR_OK;
         }
 
         public bool SetEnrollDataStr(int dwMachineNumber, int dwEnrollNumber, int dwEMachineNumber, int dwBackupNumber, int dwMachinePrivilege, String dwEnrollData, int dwPassWord)
@@ -2467,6 +2472,7 @@ namespace Lorrevex
                     if (id != 2000)
                     {
                         m_LastError = Z_ERROR_IO;
+                        return false;
                     }
                     sValue = Encoding.Default.GetString(reply, OptionStrs[InfoItem - 2].Length + 1, 32);
 
@@ -3697,7 +3703,7 @@ namespace Lorrevex
                 TZs = Encoding.Default.GetString(Grps);
 
             }
-            return true;
+            return Z_ERROR_OK == m_LastError;
         }
 
         private bool Z_SetUserGroup(int UserID, int UserGrp)
@@ -3870,7 +3876,8 @@ namespace Lorrevex
                 m_LastError = Z_ERROR_NOT_INIT;
                 return false;
             }
-            sz = Grps.Length;
+            if (Grps != null)
+                sz = Grps.Length;
             commpro.SendCmd(ref id, Grps, sz, sz, WaitTimeForACommand);
             if (id != 2000)
             {

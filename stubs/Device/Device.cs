@@ -44,6 +44,7 @@ namespace Lorrevex.Stubs
 
         public byte[] Firmware = new byte[0];
         public int DoorOpenedSeconds = -1;
+        public int PartDelayMS; // a slow terminal: the wait between 1500 and the parts of a 1504 read
         public int Port { get { return ((IPEndPoint)sock.LocalEndPoint).Port; } }
 
         public Device(int port)
@@ -288,7 +289,9 @@ namespace Lorrevex.Stubs
                 case 1504:
                     int offset = BitConverter.ToInt32(d, 0), length = BitConverter.ToInt32(d, 4);
                     if (readSet == null || offset + length > readSet.Length) { reply = Refused; break; }
+                    if (length <= PartSize) { reply = 1501; o = readSet.Skip(offset).Take(length).ToArray(); break; } // fits one packet: the data is the reply
                     Send(from, 1500, session, replyID, Ints(length, PartSize));
+                    Thread.Sleep(PartDelayMS);
                     for (int part = 0; part * PartSize < length; part++)
                         Send(from, 1501, (ushort)part, replyID, readSet.Skip(offset + part * PartSize).Take(Math.Min(PartSize, length - part * PartSize)).ToArray());
                     break;

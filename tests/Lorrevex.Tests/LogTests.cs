@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Lorrevex.Tests
@@ -47,11 +48,14 @@ namespace Lorrevex.Tests
         public void ManyRecordsArriveInParts()
         {
             PunchAt(8, 0, 0, 1, 0, 1, 0);
-            for (int i = 2; i <= 300; i++)
+            for (int i = 2; i <= 4100; i++)
                 Device.Punch(i, 0, 1, 0);
+            Device.PartDelayMS = 1500; // a slow terminal; past the first 16 KB block, the last one fits one packet
 
-            List<int[]> records = ExtRecords();
-            Assert.Equal(300, records.Count);
+            Task<List<int[]>> read = Task.Run(() => ExtRecords());
+            Assert.True(read.Wait(20000));
+            List<int[]> records = read.Result;
+            Assert.Equal(4100, records.Count);
             Assert.Equal(new[] { 300, 1, 0, 2026, 3, 14, 8, 0, 0, 0 }, records[299]);
         }
 

@@ -50,6 +50,8 @@ namespace Lorrevex.Tests
         public void DeviceInfoComesBackAsSet(int item, int value)
         {
             int back = -1;
+            Assert.False(Sdk.Z_GetDeviceInfo(item, ref back));
+            Assert.Equal(Zkemsdk.Z_ERROR_IO, LastError());
             Assert.True(Sdk.SetDeviceInfo(1, item, value));
             Assert.True(Sdk.Z_GetDeviceInfo(item, ref back));
             Assert.Equal(value, back);

@@ -63,6 +63,13 @@ namespace Lorrevex.Tests
             Assert.True(Sdk.SetEnrollDataStr(1, 8, 1, 0, 0, text, 0));
             Assert.True(Sdk.GetEnrollDataStr(1, 8, 1, 1, ref privilege, ref back, ref password));
             Assert.Equal(text, back);
+
+            for (int finger = 2; finger < 10; finger++)
+                Sdk.SetUserTmp(1, 8, finger, Template, Template.Length);
+            Assert.False(Sdk.SetEnrollDataStr(1, 8, 1, 0, 0, text, 0));
+            Assert.Equal(Zkemsdk.Z_ERROR_NO_SPACE, LastError());
+            Assert.False(Sdk.SetEnrollDataStr(1, 8, 1, 12, 0, text, 0));
+            Assert.Equal(Zkemsdk.Z_ERROR_PARAM, LastError());
         }
 
         [Fact]
