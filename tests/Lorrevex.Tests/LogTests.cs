@@ -45,7 +45,7 @@ namespace Lorrevex.Tests
         }
 
         [Fact]
-        public void ManyRecordsArriveInParts()
+        public async Task ManyRecordsArriveInParts()
         {
             PunchAt(8, 0, 0, 1, 0, 1, 0);
             for (int i = 2; i <= 4100; i++)
@@ -53,8 +53,8 @@ namespace Lorrevex.Tests
             Device.PartDelayMS = 1500; // a slow terminal; past the first 16 KB block, the last one fits one packet
 
             Task<List<int[]>> read = Task.Run(() => ExtRecords());
-            Assert.True(read.Wait(20000));
-            List<int[]> records = read.Result;
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(20000)));
+            List<int[]> records = await read;
             Assert.Equal(4100, records.Count);
             Assert.Equal(new[] { 300, 1, 0, 2026, 3, 14, 8, 0, 0, 0 }, records[299]);
         }
